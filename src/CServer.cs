@@ -78,16 +78,17 @@ namespace FC_MOD_Manager_Server
                 output.Write(data, 0, data.Length);
             } else
             {
+                string szText = szResponse;
                 if (response != null)
                 {
-                    szResponse = (string)response;
+                    szText = (string)response;
                 }
 
-                context.Response.ContentLength64 = Encoding.UTF8.GetByteCount(szResponse);
+                context.Response.ContentLength64 = Encoding.UTF8.GetByteCount(szText);
 
                 using (StreamWriter writer = new StreamWriter(output))
                 {
-                    writer.Write(szResponse);
+                    writer.Write(szText);
                     writer.Close();
                 }
             }
