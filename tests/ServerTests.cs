@@ -91,7 +91,7 @@ namespace FC_MOD_Manager_Server.Tests
             Server bad = new Server(text => log = text);
             bad.Url = "no url";
             bad.Start();
-            Assert.StartsWith("Start Fail: ", log.Split('\n')[0]);
+            Assert.StartsWith("Start Fail: ", log);
         }
     }
 }
