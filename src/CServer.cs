@@ -61,15 +61,22 @@ namespace FC_MOD_Manager_Server
 
             string[] buffer = request.RawUrl.Replace('/', '_').Split('?');
 
-            object response = invoker.InvokeMethod(
-                "FC_MOD_Manager_Server.RPC", buffer[0],
-                new object[] { request.QueryString, request.InputStream });
+            object response;
+            try
+            {
+                response = invoker.InvokeMethod(
+                    "FC_MOD_Manager_Server.RPC", buffer[0],
+                    new object[] { request.QueryString, request.InputStream });
+            } catch (Exception ex)
+            {
+                response = "Error: " + ex.GetBaseException().Message;
+            }
 
             HttpListenerResponse r = context.Response;
             context.Response.StatusCode = (int)System.Net.HttpStatusCode.OK;
             Stream output = r.OutputStream;
 
-            if (request.RawUrl.IndexOf("download") > -1)
+            if (request.RawUrl.IndexOf("download") > -1 && response is byte[])
             {
                 byte[] data = (byte[])response;
 

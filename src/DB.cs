@@ -157,7 +157,7 @@ namespace FC_MOD_Manager_Server
             try
             {
                 emailFound = findUser(collection, "password", "email");
-                if (emailFound == collection.Get("password"))
+                if (emailFound == collection.Get("password") && findUser(collection, "email", "email") != "")
                 {
                     response = "OK:";
 

@@ -74,6 +74,7 @@ namespace FC_MOD_Manager_Server.Tests
             Assert.Equal("OK:bob@x", db.login(Query("email", "bob@x", "password", "pw")));
             Assert.Equal("ErrorWrongEmailOrPassword", db.login(Query("email", "ann@x", "password", "bad")));
             Assert.Equal("ErrorEmailDoesntExists", db.login(Query("email", "eve@x", "password", "pw")));
+            Assert.Equal("ErrorEmailDoesntExists", db.login(Query("email", "eve@x", "password", "")));
         }
 
         [Fact]

@@ -83,6 +83,8 @@ namespace FC_MOD_Manager_Server.Tests
                 Assert.True(zip.ContainsEntry("mod.txt"));
             }
             Assert.Empty(Get("download?name=missing"));
+            Assert.Equal("Welcome", GetText("downloads"));
+            Assert.StartsWith("Error: ", GetText("download"));
         }
 
         [Fact]
