@@ -67,6 +67,7 @@ namespace FC_MOD_Manager_Server
         public String updateUser(NameValueCollection collection)
         {
             String msg = "OK";
+            SqlCeConnection connection = null;
             try
             {
                 foreach (string szKey in collection.AllKeys)
@@ -90,7 +91,7 @@ namespace FC_MOD_Manager_Server
 
                 tags[1] = tags[1].Trim(new Char[] { ',' });
 
-                SqlCeConnection connection = handleConnection();
+                connection = handleConnection();
                 SqlCeCommand command = new SqlCeCommand(
                         string.Format("UPDATE Registered SET {0} WHERE email=@email", tags[1]), connection);
 
@@ -109,11 +110,17 @@ namespace FC_MOD_Manager_Server
                 }
 
                 releaseCommand(command);
-                connection.Close();
             }
             catch (Exception ex)
             {
                 msg = "Error:" + ex.Message;
+            }
+            finally
+            {
+                if (connection != null)
+                {
+                    connection.Close();
+                }
             }
             return msg;
         }
@@ -194,6 +201,7 @@ namespace FC_MOD_Manager_Server
             }
 
             String msg = "OK";
+            SqlCeConnection connection = null;
             try
             {
                 foreach (string szKey in collection.AllKeys)
@@ -214,7 +222,7 @@ namespace FC_MOD_Manager_Server
                     tags[2] += "@" + tags[0];
                 }
 
-                SqlCeConnection connection = handleConnection();
+                connection = handleConnection();
                 SqlCeCommand command = new SqlCeCommand(
                         string.Format("INSERT INTO Registered ({0}) VALUES({1})", tags[1], tags[2]), connection);
 
@@ -232,11 +240,17 @@ namespace FC_MOD_Manager_Server
                 }
 
                 releaseCommand(command);
-                connection.Close();
             }
             catch (SystemException ex)
             {
                 msg = ex.ToString();
+            }
+            finally
+            {
+                if (connection != null)
+                {
+                    connection.Close();
+                }
             }
             return msg;
         }
