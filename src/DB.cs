@@ -79,9 +79,9 @@ namespace FC_MOD_Manager_Server
                 }
 
                 String[] tags = { "", "", "" };
-                int j = 0, z = collection.Count;
+                int j = 0, count = collection.Count;
 
-                for (; j < z; j++)
+                for (; j < count; j++)
                 {
                     if ((tags[0] = collection.GetKey(j)) != "email")
                     {
@@ -127,7 +127,7 @@ namespace FC_MOD_Manager_Server
 
         public String findUser(NameValueCollection collection, SqlCeConnection connection, String szTag, String szBy)
         {
-            String szEmail;
+            String szValue;
 
             if (!isColumn(szTag) || !isColumn(szBy))
             {
@@ -141,30 +141,30 @@ namespace FC_MOD_Manager_Server
 
             try
             {
-                szEmail = (String)command.ExecuteScalar();
+                szValue = (String)command.ExecuteScalar();
             } catch
             {
-                szEmail = "";
+                szValue = "";
             }
 
             releaseCommand(command);
 
-            if (szEmail == null)
+            if (szValue == null)
             {
-                szEmail = "";
+                szValue = "";
             }
 
-            return szEmail;
+            return szValue;
         }
 
         public String login(NameValueCollection collection)
         {
             String response = "ErrorEmailDoesntExists";
-            String emailFound = "";
+            String passwordFound = "";
             try
             {
-                emailFound = findUser(collection, "password", "email");
-                if (emailFound == collection.Get("password") && findUser(collection, "email", "email") != "")
+                passwordFound = findUser(collection, "password", "email");
+                if (passwordFound == collection.Get("password") && findUser(collection, "email", "email") != "")
                 {
                     response = "OK:";
 
@@ -181,7 +181,7 @@ namespace FC_MOD_Manager_Server
                     {
                         response += collection["email"];
                     }
-                } else if(emailFound.ToString() != "")
+                } else if(passwordFound.ToString() != "")
                 {
                     response = "ErrorWrongEmailOrPassword";
                 }
@@ -213,11 +213,11 @@ namespace FC_MOD_Manager_Server
                 }
 
                 String[] tags = { "", "", "" };
-                int j = 0, z = collection.Count;
+                int j = 0, count = collection.Count;
 
-                for (; j < z; j++)
+                for (; j < count; j++)
                 {
-                    tags[0] = collection.GetKey(j) + (j < z-1 ? ", " : "");
+                    tags[0] = collection.GetKey(j) + (j < count-1 ? ", " : "");
                     tags[1] += tags[0];
                     tags[2] += "@" + tags[0];
                 }
