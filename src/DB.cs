@@ -2,9 +2,6 @@ using System;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.Collections.Specialized;
-using System.Security.Cryptography;
-using Ionic.Zip;
-using FC_MOD_Manager_Server.Properties;
 
 namespace FC_MOD_Manager_Server
 {
@@ -181,11 +178,11 @@ namespace FC_MOD_Manager_Server
                     {
                         response += collection["email"];
                     }
-                } else if(passwordFound.ToString() != "")
+                } else if(passwordFound != "")
                 {
                     response = "ErrorWrongEmailOrPassword";
                 }
-            } catch (System.SystemException ex)
+            } catch (SystemException ex)
             {
                 response = "Error: " + ex.Message;
             }
@@ -278,7 +275,6 @@ namespace FC_MOD_Manager_Server
         {
             command.Parameters.Clear();
             command.Dispose();
-            command = null;
         }
 
         public DataSet getDataSet(String szName)
