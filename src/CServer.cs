@@ -59,13 +59,13 @@ namespace FC_MOD_Manager_Server
             HttpListenerContext context = listener.EndGetContext(result);
             HttpListenerRequest request = context.Request;
 
-            string[] buffer = request.RawUrl.Replace('/', '_').Split('?');
+            string[] urlParts = request.RawUrl.Replace('/', '_').Split('?');
 
             object response;
             try
             {
                 response = invoker.InvokeMethod(
-                    "FC_MOD_Manager_Server.RPC", buffer[0],
+                    "FC_MOD_Manager_Server.RPC", urlParts[0],
                     new object[] { request.QueryString, request.InputStream });
             } catch (Exception ex)
             {
@@ -113,9 +113,9 @@ namespace FC_MOD_Manager_Server
             }
         }
 
-        private void WriteLog(string szLog)
+        private void WriteLog(string szMessage)
         {
-            this.szLog = (this.szLog + szLog + "\n");
+            this.szLog = (this.szLog + szMessage + "\n");
             logUpdate(this.szLog);
         }
 
